@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using CosmeticBoxSpawner;
+using Photon.Pun;
+using UnityEngine;
+
+Level.SetUp(args.Contains("--multiplayer"));
+new GameObject().AddComponent<CosmeticBoxSpawnerPlugin>();
+var firstSpawn = GameObject.Scene.Count;
+foreach (var key in args.Where(a => a != "--multiplayer"))
+{
+    Input.Press(Enum.Parse<KeyCode>(key));
+    Application.RunFrame();
+}
+Application.RunFrame();
+var boxes = GameObject.Scene.Skip(firstSpawn).Select(o => o.GetComponent<CosmeticWorldObject>()!).ToList();
+foreach (var box in boxes)
+    Console.WriteLine(box.rarity + " box at " + box.transform.position + ", scale " + box.transform.localScale);
+
+public static class Level
+{
+    public static void SetUp(bool multiplayer)
+    {
+        Add<PlayerAvatar>();
+        Add<GameManager>().gameMode = multiplayer ? 1 : 0;
+        PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = multiplayer;
+        var director = Add<ValuableDirector>();
+        director.cosmeticWorldObjectLevelLimit = 1;
+        foreach (var rarity in Enum.GetValues<CosmeticRarity>())
+        {
+            var prefab = new GameObject();
+            prefab.transform.localScale = new Vector3(2f, 2f, 2f);
+            prefab.AddComponent<CosmeticWorldObject>().rarity = rarity;
+            var path = "Cosmetics/Box" + rarity;
+            PhotonNetwork.Prefabs[path] = prefab;
+            director.cosmeticWorldObjectSetups.Add(new CosmeticWorldObjectSetup { rarity = rarity, prefab = new PrefabRef { Prefab = prefab, ResourcePath = path } });
+        }
+        Add<RoundDirector>();
+        Add<MetaManager>();
+        Add<GameDirector>();
+        Add<ResultScreenUI>();
+        Add<RunManager>();
+    }
+
+    private static T Add<T>() where T : Component, new() => new GameObject().AddComponent<T>();
+}
