@@ -17,6 +17,15 @@ var boxes = GameObject.Scene.Skip(firstSpawn).Select(o => o.GetComponent<Cosmeti
 foreach (var box in boxes)
     Console.WriteLine(box.rarity + " box at " + box.transform.position + ", scale " + box.transform.localScale);
 
+foreach (var box in boxes) box.ExtractRPC();
+GameDirector.instance!.currentState = GameDirector.gameState.Results;
+Application.RunFrame();
+GameDirector.instance.currentState = GameDirector.gameState.Main;
+Application.RunFrame();
+ResultScreenUI.instance!.Disable();
+RunManager.instance!.ChangeLevel();
+Console.WriteLine("Boxes counted: " + RoundDirector.instance!.cosmeticWorldObjectsExtracted.Count + "; tokens paid: " + MetaManager.instance!.cosmeticTokens);
+
 public static class Level
 {
     public static void SetUp(bool multiplayer)
