@@ -7,11 +7,7 @@ using UnityEngine;
 Level.SetUp(args.Contains("--multiplayer"));
 new GameObject().AddComponent<CosmeticBoxSpawnerPlugin>();
 var firstSpawn = GameObject.Scene.Count;
-foreach (var key in args.Where(a => a != "--multiplayer"))
-{
-    Input.Press(Enum.Parse<KeyCode>(key));
-    Application.RunFrame();
-}
+Level.Press(args.Where(a => a != "--multiplayer").Select(Enum.Parse<KeyCode>).ToArray());
 Application.RunFrame();
 var boxes = GameObject.Scene.Skip(firstSpawn).Select(o => o.GetComponent<CosmeticWorldObject>()!).ToList();
 foreach (var box in boxes)
@@ -49,6 +45,15 @@ public static class Level
         Add<GameDirector>();
         Add<ResultScreenUI>();
         Add<RunManager>();
+    }
+
+    public static void Press(params KeyCode[] keys)
+    {
+        foreach (var key in keys)
+        {
+            Input.Press(key);
+            Application.RunFrame();
+        }
     }
 
     private static T Add<T>() where T : Component, new() => new GameObject().AddComponent<T>();

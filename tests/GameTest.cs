@@ -49,13 +49,4 @@ public abstract class GameTest
 
     protected static ConfigEntry<T> Setting<T>(string field) =>
         (ConfigEntry<T>)AccessTools.Field(typeof(CosmeticBoxSpawnerPlugin), field).GetValue(Plugin)!;
-
-    protected static void Press(params KeyCode[] keys)
-    {
-        foreach (var key in keys)
-        {
-            Input.Press(key);
-            Application.RunFrame();
-        }
-    }
 }

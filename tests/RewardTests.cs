@@ -12,7 +12,7 @@ public sealed class RewardTests : GameTest
     public void ExtractionCountsBoxesPastTheLevelsOwnLimit()
     {
         AccessTools.Field("CosmeticBoxSpawner.CosmeticExtractionLimitPatch:_loggedFirstUse").SetValue(null, false);
-        Press(KeyCode.Keypad1, KeyCode.Keypad2, KeyCode.Keypad3);
+        Level.Press(KeyCode.Keypad1, KeyCode.Keypad2, KeyCode.Keypad3);
         ExtractSpawned();
         Assert.Equal(3, Extracted.Count);
         Assert.Single(Regex.Matches(NewLog, Regex.Escape("Extraction cap override active (10000 cosmetic crates/level).")));
@@ -24,7 +24,7 @@ public sealed class RewardTests : GameTest
     public void TheEndOfTheResultsStateCreditsThePendingTokensOnce(bool rescue, int tokens)
     {
         Setting<bool>("RescueTokens").Value = rescue;
-        Press(KeyCode.Keypad1, KeyCode.Keypad2, KeyCode.Keypad3);
+        Level.Press(KeyCode.Keypad1, KeyCode.Keypad2, KeyCode.Keypad3);
         ExtractSpawned();
         RunFrameIn(GameDirector.gameState.Results);
         Assert.Equal(1, Tokens);

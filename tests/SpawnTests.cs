@@ -18,7 +18,7 @@ public sealed class SpawnTests : GameTest
     [Fact]
     public void HotkeysSpawnBoxesOfTheirRarityScaledInFrontOfThePlayer()
     {
-        Press(KeyCode.Keypad1, KeyCode.Keypad3);
+        Level.Press(KeyCode.Keypad1, KeyCode.Keypad3);
 
         Assert.Equal([CosmeticRarity.Common, CosmeticRarity.Rare], SpawnedRarities);
         Assert.All(Spawned, o => Assert.Equal("(0.00, 1.05, 2.25) (0.80, 0.80, 0.80)", o.transform.position + " " + o.transform.localScale));
@@ -31,7 +31,7 @@ public sealed class SpawnTests : GameTest
         Setting<float>("_distance").Value = 20f;
         PlayerAvatar.instance!.transform.forward = Vector3.up;
 
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
 
         Assert.Equal("(0.00, 1.05, 10.00)", Spawned.Single().transform.position.ToString());
     }
@@ -43,7 +43,7 @@ public sealed class SpawnTests : GameTest
         setups.RemoveAt(0);
         setups[0].prefab!.Prefab = null;
 
-        Press(KeyCode.Keypad1, KeyCode.Keypad2);
+        Level.Press(KeyCode.Keypad1, KeyCode.Keypad2);
 
         Assert.Empty(Spawned);
         Assert.Contains("No cosmetic box setup found for Common", NewLog);
@@ -54,10 +54,10 @@ public sealed class SpawnTests : GameTest
     public void OnlyTheHostInAnActiveLevelSpawns()
     {
         GameManager.instance!.gameMode = 1;
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
         GameManager.instance.gameMode = 0;
         PlayerAvatar.instance = null;
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
 
         Assert.Empty(Spawned);
         Assert.Contains("Only the host", NewLog);
@@ -68,10 +68,10 @@ public sealed class SpawnTests : GameTest
     public void KeysAreIgnoredWhileUnfocusedOrDisabled()
     {
         Application.isFocused = false;
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
         Application.isFocused = true;
         Setting<bool>("_enabled").Value = false;
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
 
         Assert.Empty(Spawned);
     }
@@ -79,14 +79,14 @@ public sealed class SpawnTests : GameTest
     [Fact]
     public void TheScaleKeeperRestoresAChangedScaleUnlessTheScaleIsOne()
     {
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
         var box = Spawned.Single();
         box.transform.localScale = new Vector3(5f, 5f, 5f);
         Application.RunFrame();
         Assert.Equal(new Vector3(0.8f, 0.8f, 0.8f), box.transform.localScale);
 
         Setting<float>("_boxScale").Value = 1f;
-        Press(KeyCode.Keypad2);
+        Level.Press(KeyCode.Keypad2);
         Assert.Null(Spawned[1].GetComponent<SpawnedBoxScaleKeeper>());
         Assert.Equal(new Vector3(2f, 2f, 2f), Spawned[1].transform.localScale);
     }
@@ -96,13 +96,13 @@ public sealed class SpawnTests : GameTest
     {
         GameManager.instance!.gameMode = 1;
         PhotonNetwork.IsMasterClient = true;
-        Press(KeyCode.Keypad1);
+        Level.Press(KeyCode.Keypad1);
         Assert.Empty(Spawned);
         Assert.Contains("Photon room not ready", NewLog);
 
         PhotonNetwork.InRoom = true;
         PhotonNetwork.Prefabs.Remove("Cosmetics/BoxCommon");
-        Press(KeyCode.Keypad1, KeyCode.Keypad2);
+        Level.Press(KeyCode.Keypad1, KeyCode.Keypad2);
         Assert.Equal([CosmeticRarity.Uncommon], SpawnedRarities);
         Assert.Contains("Failed to spawn a Common box.", NewLog);
         Assert.Contains("BoxScale applied locally", NewLog);
