@@ -20,8 +20,8 @@ public sealed class CosmeticBoxSpawnerPlugin : BaseUnityPlugin
     private ConfigEntry<KeyCode>[] _keys = null!;
     private ConfigEntry<float> _distance = null!;
     private ConfigEntry<float> _height = null!;
-    internal static ConfigEntry<int> TokenCap = null!;
-    internal static ConfigEntry<bool> RescueTokens = null!;
+    internal static ConfigEntry<int> MaxBoxesPerLevel = null!;
+    internal static ConfigEntry<bool> RescuePendingTokens = null!;
     internal static ManualLogSource ModLogger = null!;
     private ConfigEntry<float> _boxScale = null!;
     private ConfigEntry<bool> _enabled = null!;
@@ -34,9 +34,9 @@ public sealed class CosmeticBoxSpawnerPlugin : BaseUnityPlugin
     private void Awake()
     {
         ModLogger = Logger;
-        TokenCap = Config.Bind("Rewards", "MaxBoxesPerLevel", 10000,
+        MaxBoxesPerLevel = Config.Bind("Rewards", "MaxBoxesPerLevel", 10000,
             "Number of cosmetic boxes that can count towards rewards in one level (1-100000). 10000 is effectively unlimited.");
-        RescueTokens = Config.Bind("Rewards", "RescuePendingTokens", true,
+        RescuePendingTokens = Config.Bind("Rewards", "RescuePendingTokens", true,
             "At the end of the results screen, credit cosmetic tokens not yet processed by its animations.");
         _enabled = Config.Bind("General", "Enabled", true, "Enable spawning cosmetic boxes with hotkeys.");
         _distance = Config.Bind("Placement", "Distance", 2.25f, "Horizontal distance in metres in front of the player.");
@@ -58,7 +58,7 @@ public sealed class CosmeticBoxSpawnerPlugin : BaseUnityPlugin
         try
         {
             new Harmony("jdoe.repo.cosmeticboxspawner").PatchAll(typeof(CosmeticBoxSpawnerPlugin).Assembly);
-            Logger.LogInfo("Cosmetic Box Spawner v0.3.0: configurable hotkeys; BoxScale=" + _boxScale.Value + "; extraction limit patch registered (" + Mathf.Clamp(TokenCap.Value, 1, 100000) + " boxes/level).");
+            Logger.LogInfo("Cosmetic Box Spawner v0.3.0: configurable hotkeys; BoxScale=" + _boxScale.Value + "; extraction limit patch registered (" + Mathf.Clamp(MaxBoxesPerLevel.Value, 1, 100000) + " boxes/level).");
         }
         catch (Exception ex)
         {

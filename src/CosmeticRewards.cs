@@ -32,7 +32,7 @@ internal static class PendingTokenRewards
     internal static void AwardRemaining(string reason)
     {
         // _working blocks re-entry while a payout is running.
-        if (_working || CosmeticBoxSpawnerPlugin.RescueTokens == null || !CosmeticBoxSpawnerPlugin.RescueTokens.Value)
+        if (_working || CosmeticBoxSpawnerPlugin.RescuePendingTokens == null || !CosmeticBoxSpawnerPlugin.RescuePendingTokens.Value)
             return;
 
         var resultScreen = ResultScreenUI.instance;
@@ -155,11 +155,11 @@ internal static class CosmeticExtractionLimitPatch
     private static void RaiseLimit(ref int __result)
     {
         // Only calls made during an extraction see the raised limit.
-        if (!CosmeticExtractionWindowPatch.IsExtracting || CosmeticBoxSpawnerPlugin.TokenCap == null)
+        if (!CosmeticExtractionWindowPatch.IsExtracting || CosmeticBoxSpawnerPlugin.MaxBoxesPerLevel == null)
             return;
 
         // A config of 0 becomes 1 and 200000 becomes 100000.
-        var cap = Mathf.Clamp(CosmeticBoxSpawnerPlugin.TokenCap.Value, 1, 100000);
+        var cap = Mathf.Clamp(CosmeticBoxSpawnerPlugin.MaxBoxesPerLevel.Value, 1, 100000);
         if (!_loggedFirstUse)
         {
             _loggedFirstUse = true;

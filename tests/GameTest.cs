@@ -34,8 +34,8 @@ public abstract class GameTest
         Setting<bool>("_enabled").Value = true;
         Setting<float>("_distance").Value = 2.25f;
         Setting<float>("_boxScale").Value = 0.4f;
-        Setting<int>("TokenCap").Value = 10000;
-        Setting<bool>("RescueTokens").Value = true;
+        Setting<int>("MaxBoxesPerLevel").Value = 10000;
+        Setting<bool>("RescuePendingTokens").Value = true;
         Application.RunFrame();
         _logStart = Log.GetStringBuilder().Length;
         _sceneStart = GameObject.Scene.Count;

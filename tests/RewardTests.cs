@@ -23,7 +23,7 @@ public sealed class RewardTests : GameTest
     [InlineData(false, 1)]
     public void TheEndOfTheResultsStateCreditsThePendingTokensOnce(bool rescue, int tokens)
     {
-        Setting<bool>("RescueTokens").Value = rescue;
+        Setting<bool>("RescuePendingTokens").Value = rescue;
         Level.Press(KeyCode.Keypad1, KeyCode.Keypad2, KeyCode.Keypad3);
         ExtractSpawned();
         RunFrameIn(GameDirector.gameState.Results);
@@ -41,18 +41,18 @@ public sealed class RewardTests : GameTest
     {
         var director = ValuableDirector.instance!;
         var box = new GameObject().AddComponent<CosmeticWorldObject>();
-        Setting<int>("TokenCap").Value = 0;
+        Setting<int>("MaxBoxesPerLevel").Value = 0;
         director.cosmeticWorldObjectLevelLimit = 0;
         Extract(box, 3);
         Assert.Single(Extracted);
 
         Extracted.Clear();
-        Setting<int>("TokenCap").Value = 2;
+        Setting<int>("MaxBoxesPerLevel").Value = 2;
         director.cosmeticWorldObjectLevelLimit = 3;
         Extract(box, 4);
         Assert.Equal(3, Extracted.Count);
 
-        Setting<int>("TokenCap").Value = 10000;
+        Setting<int>("MaxBoxesPerLevel").Value = 10000;
         Assert.Equal(3, director.CosmeticWorldObjectLevelLoopsClampedGet());
         RoundDirector.instance = null;
         Assert.Throws<NullReferenceException>(box.ExtractRPC);
