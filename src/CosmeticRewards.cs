@@ -58,10 +58,10 @@ internal static class PendingTokenRewards
                 return;
 
             var processed = (int)IndexField.GetValue(resultScreen);
-            var current = (bool)RewardedField.GetValue(resultScreen);
+            var currentRewarded = (bool)RewardedField.GetValue(resultScreen);
             // An advanced index whose item is not yet rewarded means that item is still pending,
             // so index 3 with false resumes at 2.
-            if (processed > 0 && !current)
+            if (processed > 0 && !currentRewarded)
                 processed -= 1;
             // Keeps the start within the list, e.g. 12 with 10 extracted becomes 10 and pays
             // nothing.
